@@ -287,7 +287,7 @@ namespace Lorrono.API.Filter
         private static extern                                       /// if successful, otherwise returns error code
             ErrorCode KVGetExtractInterface(
                 HandleRef pContext,                                     /// [in] initialize context
-                [MarshalAs(UnmanagedType.Struct), In, Out]
+                [MarshalAs(UnmanagedType.LPStruct), In, Out]
             KVExtractInterfaceRec pIextract);                     /// [in/out] extract interface record */
 
         /// <summary>
