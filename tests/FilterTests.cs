@@ -185,6 +185,7 @@ namespace Lorrono.API.Filter.Tests
 
                 Assert.Equal(Charset.KVCS_UTF16, filter.TargetCharSetEN);
                 Assert.Equal(Encoding.Unicode.GetBytes("plain \u00e9t\u00e9 text"), output.ToArray());
+                Assert.Contains(filter.GetSummaryInfo(m_files.Write("doc.xml", TestFiles.WordXml)), e => e.ElementName == "Title" && e.Data == "Quarterly Report");
             }
         }
 
