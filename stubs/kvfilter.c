@@ -236,17 +236,21 @@ static int make_text(FilterCtx *c, const unsigned char *d, size_t n, Buf *out)
     return 1;
 }
 
+static int get_doc_info(const char *path, const KVInputStream *in, DocFormatInfo *info)
+{
+    unsigned char *d = NULL;
+    size_t n = 0;
+    int ok = kv_read_input(path, in, &d, &n) && kv_detect(d, n, info);
+    if (!d)
+        kv_detect(NULL, 0, info);
+    free(d);
+    return ok;
+}
+
 static int fpCanFilterFile(FilterCtx *c, const char *path)
 {
-    unsigned char *d;
-    size_t n;
     DocFormatInfo info;
-    int ok;
-    if (!kv_read_input(path, NULL, &d, &n))
-        return KVERR_FormatNotSupported;
-    ok = kv_detect(d, n, &info) && kv_can_filter(info.eFormat);
-    free(d);
-    return ok ? KVERR_Success : KVERR_FormatNotSupported;
+    return get_doc_info(path, NULL, &info) && kv_can_filter(info.eFormat) ? KVERR_Success : KVERR_FormatNotSupported;
 }
 
 static int fpCanFilterStream(FilterCtx *c, StreamCtx *s)
@@ -552,17 +556,6 @@ static int fpSetReplacementChar(FilterCtx *c, signed char ch)
 {
     c->replacement = ch;
     return 1;
-}
-
-static int get_doc_info(const char *path, const KVInputStream *in, DocFormatInfo *info)
-{
-    unsigned char *d = NULL;
-    size_t n = 0;
-    int ok = kv_read_input(path, in, &d, &n) && kv_detect(d, n, info);
-    if (!d)
-        kv_detect(NULL, 0, info);
-    free(d);
-    return ok;
 }
 
 static int fpGetDocInfoStream(FilterCtx *c, const KVInputStream *in, DocFormatInfo *info)
