@@ -336,12 +336,16 @@ public  class Filter : System.IDisposable
         // the filter context, which must still be live.
         CloseInputStream(ref m_inputStreamCtx, ref m_inStreamKey);
         CloseInputStream(ref m_inputStreamChunkCtx, ref m_inputStreamChunkKey);
+        m_inputStreamChunk?.Close();
+        m_inputStreamChunk = null;
         if (m_filterCtx.Handle != IntPtr.Zero)
         {
             m_KVFltInterfaceEx.fpShutdown.Invoke(m_filterCtx);
             // Zeroing the handle lets a later call start a new session through InitFilterSession.
-            // It also makes a second Dispose do nothing native.
+            // It also makes a second Dispose do nothing native. The extract object holds the old
+            // context, so a later extract call makes a new one.
             m_filterCtx = new HandleRef(this, IntPtr.Zero);
+            m_extractAPI = null;
         }
         if (m_OOPSrcFile_cstr != IntPtr.Zero)
         {
@@ -434,6 +438,8 @@ public  class Filter : System.IDisposable
 		// filtering session.
 		CloseInputStream(ref m_inputStreamCtx, ref m_inStreamKey);
 		CloseInputStream(ref m_inputStreamChunkCtx, ref m_inputStreamChunkKey);
+		m_inputStreamChunk?.Close();
+		m_inputStreamChunk = null;
 		// The stream is not closed by this class. Null is accepted here, and AssertInput rejects
 		// it on the next use.
 		m_inputStream = input;
@@ -457,6 +463,8 @@ public  class Filter : System.IDisposable
 	{
 		CloseInputStream(ref m_inputStreamCtx, ref m_inStreamKey);
 		CloseInputStream(ref m_inputStreamChunkCtx, ref m_inputStreamChunkKey);
+		m_inputStreamChunk?.Close();
+		m_inputStreamChunk = null;
 		m_inputStream = null;
 		m_inputFile  = null;
 		// The mode is FILE even when inFile is null; m_inputFile stays null and AssertInput throws
@@ -582,7 +590,7 @@ public  class Filter : System.IDisposable
 				if ( pfilterOutput == null )
 				{
 					CloseInputStream(ref m_inputStreamChunkCtx, ref m_inputStreamChunkKey);
-					m_inputStreamChunk.Close();
+					m_inputStreamChunk?.Close();
 					m_inputStreamChunk = null;
 				}
 			}
@@ -1062,9 +1070,9 @@ public  class Filter : System.IDisposable
 		}
 		catch (Exception e)
 		{
-			// A failure while decoding is printed and not rethrown. The elements collected so far
-			// are returned, and the native block is still freed below.
-			System.Console.WriteLine(e.Message + "\n" + e.StackTrace);
+			// A failure while decoding is thrown as a FilterException; the native block is still
+			// freed below.
+			throw new FilterException("GetSummaryInfo Error: " + e.Message);
 		}
 		finally
 		{
@@ -1550,6 +1558,7 @@ public  class Filter : System.IDisposable
 				if (m_OOPSrcFile_cstr != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(m_OOPSrcFile_cstr);
+					m_OOPSrcFile_cstr = IntPtr.Zero;
 				}
 				byte[] strbuf = System.Text.Encoding.UTF8.GetBytes(value);
 				// UTF-8 bytes plus one zero byte; "a.doc" needs 6 bytes.
@@ -2631,8 +2640,8 @@ public  class Filter : System.IDisposable
 	private   void InitExtractAPI() 
 	{
 		if (m_extractAPI == null) {
-			// Created once, with the context that exists at this moment; every caller runs
-			// InitFilterSession first.
+			// Created once a session, with the context that exists at this moment; every caller
+			// runs InitFilterSession first.
 			m_extractAPI = new Extract(this, m_filterCtx, m_streamIO);
 		}
 	}

@@ -113,6 +113,8 @@ namespace Lorrono.API.Filter.Tests
             Assert.Equal(Modified.LocalDateTime, mtime.DateValue);
             Assert.Equal(new[] { "tester", "docs/a.txt" }, byName.MetaInfos.Select(m => m.Text));
             Assert.Equal(Encoding.BigEndianUnicode.GetBytes("tester"), byName.MetaInfos[0].Data);
+            m_filter.SetMetaConfig(null);
+            Assert.Throws<FilterException>(() => m_filter.ExtractGetSubFileMetadata(doc, 1));
         }
 
         [Fact]

@@ -63,6 +63,14 @@ namespace Lorrono.API.Filter.Tests
                 Assert.All(chunks, c => Assert.InRange(c.Length, 1, 1024));
                 Assert.Equal(whole.ToArray(), chunks.SelectMany(c => c).ToArray());
                 Assert.Equal(File.ReadAllBytes(input), whole.ToArray());
+
+                // A new source or Dispose part way through the file releases the file too.
+                Assert.NotNull(filter.DoFilterChunk());
+                filter.SetInputSource(input);
+                File.Open(input, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                Assert.NotNull(filter.DoFilterChunk());
+                filter.Dispose();
+                File.Open(input, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
         }
 
@@ -146,6 +154,7 @@ namespace Lorrono.API.Filter.Tests
                 filter.GetAllMetadata = true;
                 filter.FilterLogicalOrder = true;
                 filter.OOPSrcFile = "source.doc";
+                Assert.Throws<ArgumentNullException>(() => filter.OOPSrcFile = null);
                 filter.TempDirectory = m_files.Dir;
                 filter.Password = "secret";
                 filter.SourceCharSet = "kvcs_utf8";

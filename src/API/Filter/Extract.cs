@@ -299,10 +299,10 @@ namespace Lorrono.API.Filter
             if (m_KVExtractInterfaceRec == null)
             {
                 m_KVExtractInterfaceRec = new KVExtractInterfaceRec();
-                // If the call fails, the partly filled record stays assigned, so a later open
-                // skips the retry.
+                // If the call fails, the record is dropped, so a later open tries again.
                 if (KVGetExtractInterface(m_fpInitCtx, m_KVExtractInterfaceRec) != ErrorCode.KVERR_Success)
                 {
+                    m_KVExtractInterfaceRec = null;
                     throw new FilterException("Error retrieving extract interface function.");
                 }
             }
@@ -610,7 +610,7 @@ namespace Lorrono.API.Filter
                         DateTime valueDate = DateTime.MinValue;
                         float valueFloat = 0;
                         double valueDouble = 0;
-                        if (metaElemStruct.data != IntPtr.Zero)
+                        if (metaElemStruct.data != IntPtr.Zero || metaElemStruct.dataType == KVMetadataType.KVMetadata_Int4 || metaElemStruct.dataType == KVMetadataType.KVMetadata_Bool)
                         {
                             switch (metaElemStruct.dataType)
                             {
@@ -729,7 +729,7 @@ namespace Lorrono.API.Filter
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.Message + "\n" + e.StackTrace);
+                throw new FilterException("ExtractGetSubFileMetadata Error: " + e.Message);
             }
             finally
             {
