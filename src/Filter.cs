@@ -943,7 +943,7 @@ public  class Filter : System.IDisposable
 					// Wide target charsets are read as two-byte units up to a 0x00 0x00 pair;
 					// other charsets are read byte by byte up to a zero byte. The terminator is
 					// never copied.
-					case 1://SVTP_WSTRING 
+					case SummaryInfoType.KV_String://SVTP_WSTRING 
 						{
 							MemoryStream data = new MemoryStream(32);
 							if (TargetCharSetEN == Charset.KVCS_UNICODE || TargetCharSetEN == Charset.KVCS_UTF16) 
@@ -984,7 +984,7 @@ public  class Filter : System.IDisposable
 							}
 						}
 						break;
-					case 2:		//SVTP_I4 
+					case SummaryInfoType.KV_Int4:		//SVTP_I4 
 						{
 							// For this type the value is held in the data field itself, not behind
 							// it, and it is cut to 32 bits.
@@ -993,7 +993,7 @@ public  class Filter : System.IDisposable
 							stSummaryInfoElement.DataByteArray = System.Text.ASCIIEncoding.ASCII.GetBytes(stSummaryInfoElement.Data);
 						}
 						break; 
-					case 3:	//SVTP_FILETIME
+					case SummaryInfoType.KV_DateTime:	//SVTP_FILETIME
 						{
 							Int64 fd = Marshal.ReadInt64(elem.data);
 							stSummaryInfoElement.DataByteArray =BitConverter.GetBytes( fd);
@@ -1016,12 +1016,12 @@ public  class Filter : System.IDisposable
 							}
 						}
 						break;
-					case 4: //SVTP_BLOB
+					case SummaryInfoType.KV_ClipBoard: //SVTP_BLOB
 						{
 							stSummaryInfoElement.Data = "";
 						}
 						break;
-					case 5:	//SVTP_BOOL 
+					case SummaryInfoType.KV_Bool:	//SVTP_BOOL 
 						{
 							// The boolean is also held in the data field itself; any non-zero
 							// value gives "1".
@@ -1029,7 +1029,7 @@ public  class Filter : System.IDisposable
 							stSummaryInfoElement.Data = (boolean ? "1":"0");
 						}
 						break;
-					case 6://SVTP_STRING 
+					case SummaryInfoType.KV_Unicode://SVTP_STRING 
 						{
 							// This type is always read as two-byte units ending in a zero pair,
 							// whatever the target charset.
@@ -1050,7 +1050,7 @@ public  class Filter : System.IDisposable
 							}
 						}
 						break;
-					case 7:	//SVTP_UI4
+					case SummaryInfoType.KV_IEEE8:	//SVTP_UI4
 						{
 						// Read as 64 bits through the pointer; the text is the full 64-bit value.
 						Int64 fd = Marshal.ReadInt64(elem.data);
@@ -1059,7 +1059,7 @@ public  class Filter : System.IDisposable
 						}
 						break;
 
-					case 8:	//SVTP_CLSID
+					case SummaryInfoType.KV_Other:	//SVTP_CLSID
 						{
 							stSummaryInfoElement.Data = "";
 						}

@@ -91,7 +91,7 @@ namespace Lorrono.API.Filter
 
                 // The record is read whenever a pointer comes back, even on failure. The finally
                 // block still frees it.
-                if (ppMainFileInfo[0] != (IntPtr)0)
+                if (ppMainFileInfo[0] != IntPtr.Zero)
                 {
                     MainFileInfo = new ExtractMainFileInfo();
                     Marshal.PtrToStructure(ppMainFileInfo[0], MainFileInfo);
@@ -535,8 +535,7 @@ namespace Lorrono.API.Filter
                         if (IntPtr.Size == 4)
                         {
                             KVMetaNameRec_int_32 intMetaNameStruct = new KVMetaNameRec_int_32();
-                            // Type 0 is written for integer name records.
-                            intMetaNameStruct.type = 0;
+                            intMetaNameStruct.type = KVMetaNameType.KVMetaNameType_Integer;
                             intMetaNameStruct.iname = metaNameIntArray[i];
                             IntPtr intMetaNameStructPtr = Marshal.AllocHGlobal(Marshal.SizeOf(intMetaNameStruct));
                             Marshal.StructureToPtr(intMetaNameStruct, intMetaNameStructPtr, false);
@@ -546,7 +545,7 @@ namespace Lorrono.API.Filter
                         else if (IntPtr.Size == 8)
                         {
                             KVMetaNameRec_int_64 intMetaNameStruct = new KVMetaNameRec_int_64();
-                            intMetaNameStruct.type = 0;
+                            intMetaNameStruct.type = KVMetaNameType.KVMetaNameType_Integer;
                             intMetaNameStruct.iname = metaNameIntArray[i];
                             IntPtr intMetaNameStructPtr = Marshal.AllocHGlobal(Marshal.SizeOf(intMetaNameStruct));
                             Marshal.StructureToPtr(intMetaNameStruct, intMetaNameStructPtr, false);
@@ -581,7 +580,7 @@ namespace Lorrono.API.Filter
                 ret = m_KVExtractInterfaceRec.fpGetSubFileMetaData(ctx, metadataArgumentsPtr, metadataRecPtr);
 
                 // Elements are walked only when the library returns a record.
-                if (metadataRecPtr[0] != (IntPtr)0)
+                if (metadataRecPtr[0] != IntPtr.Zero)
                 {
 
                     subFileMetaData = new KVSubFileMetaDataRec();
@@ -629,8 +628,8 @@ namespace Lorrono.API.Filter
                                         // For Bool, the value is carried in the pointer field
                                         // itself rather than pointed to. A non-zero pointer means
                                         // true.
-                                        buffer[0] = metaElemStruct.data == (IntPtr)0 ? (byte)0 : (byte)1;
-                                        valueBool = metaElemStruct.data == (IntPtr)0 ? false : true;
+                                        buffer[0] = metaElemStruct.data == IntPtr.Zero ? (byte)0 : (byte)1;
+                                        valueBool = metaElemStruct.data == IntPtr.Zero ? false : true;
                                     }
                                     break;
                                 case KVMetadataType.KVMetadata_Binary:
@@ -810,7 +809,7 @@ namespace Lorrono.API.Filter
             {
                 // The header gives the library the expected version and the marshaled size of this
                 // record, which it uses to recognise the layout.
-                this.kvHead.version = 10220;
+                this.kvHead.version = Filter.KeyviewVersion;
                 this.kvHead.size = (ushort)(System.Runtime.InteropServices.Marshal.SizeOf(this));
                 this.kvHead.reserved = 0;
                 this.kvHead.internal_reserved = IntPtr.Zero;

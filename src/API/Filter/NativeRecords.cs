@@ -98,7 +98,7 @@ namespace Lorrono.API.Filter
     internal struct KVSumInfoElemEx
     {
         internal int isValid;
-        internal int type;
+        internal SummaryInfoType type;
         internal IntPtr data;
         [MarshalAs(UnmanagedType.LPUTF8Str)]
         internal String pcType;
@@ -281,7 +281,7 @@ namespace Lorrono.API.Filter
     internal struct KVMetaNameRec_int_32
     {
         [FieldOffset(0)]
-        internal int type;
+        internal KVMetaNameType type;
         [FieldOffset(4)]
         internal int iname;
     }
@@ -293,7 +293,7 @@ namespace Lorrono.API.Filter
     internal struct KVMetaNameRec_int_64
     {
         [FieldOffset(0)]
-        internal int type;
+        internal KVMetaNameType type;
         [FieldOffset(8)]
         internal int iname;
     }
