@@ -1025,7 +1025,7 @@ public  class Filter : System.IDisposable
 						{
 							// The boolean is also held in the data field itself; any non-zero
 							// value gives "1".
-							bool boolean = ((IntPtr)(elem.data) != IntPtr.Zero);
+							bool boolean = (elem.data != IntPtr.Zero);
 							stSummaryInfoElement.Data = (boolean ? "1":"0");
 						}
 						break;
@@ -1965,8 +1965,7 @@ public  class Filter : System.IDisposable
 		InitExtractAPI();
 		// The UInt32 overloads cast the Int64 context id down, so only its low 32 bits are
 		// returned; the Ex overloads return it unchanged.
-		UInt32 ret_val = (UInt32) this.m_extractAPI.ExtractOpenDocument(inFile, oExtConfig);
-		return ret_val;
+		return (UInt32) this.m_extractAPI.ExtractOpenDocument(inFile, oExtConfig);
 	}
 
 	/// @brief Open a document for sub-file extraction. 
@@ -1985,8 +1984,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		Int64 ret_val = this.m_extractAPI.ExtractOpenDocument(inFile, oExtConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractOpenDocument(inFile, oExtConfig);
 	}
 
 	/// @brief Open a document stream for sub-file extraction. 
@@ -2005,8 +2003,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		UInt32 ret_val = (UInt32) this.m_extractAPI.ExtractOpenDocument(inStream, oExtConfig);
-		return ret_val;
+		return (UInt32) this.m_extractAPI.ExtractOpenDocument(inStream, oExtConfig);
 	}
 
 	/// @brief Open a document stream for sub-file extraction. 
@@ -2025,8 +2022,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		Int64 ret_val = this.m_extractAPI.ExtractOpenDocument(inStream, oExtConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractOpenDocument(inStream, oExtConfig);
 	}
 
 	/// @brief Close extract document handle.
@@ -2074,8 +2070,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractMainFileInfo ret_val = (ExtractMainFileInfo) this.m_extractAPI.ExtractGetMainFileInfo(docContextID);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetMainFileInfo(docContextID);
 	} 
 
 	/// @brief Get main file information.
@@ -2091,8 +2086,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractMainFileInfo ret_val = (ExtractMainFileInfo) this.m_extractAPI.ExtractGetMainFileInfo(docContextID);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetMainFileInfo(docContextID);
 	}
 
 	/// @brief Get sub file information.
@@ -2111,8 +2105,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileInfo ret_val = (ExtractSubFileInfo) this.m_extractAPI.ExtractGetSubFileInfo(docContextID, nSubFileIndex);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileInfo(docContextID, nSubFileIndex);
 	}
 
 	/// @brief Get sub file information.
@@ -2131,8 +2124,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileInfo ret_val = (ExtractSubFileInfo) this.m_extractAPI.ExtractGetSubFileInfo(docContextID, nSubFileIndex);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileInfo(docContextID, nSubFileIndex);
 	}
 
 	/// @brief Extract sub file.
@@ -2152,8 +2144,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileExtractInfo  ret_val = (ExtractSubFileExtractInfo) this.m_extractAPI.ExtractSubFile(docContextID, nSubFileIndex, extConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractSubFile(docContextID, nSubFileIndex, extConfig);
 	}
 
 	/// @brief Extract sub file.
@@ -2173,8 +2164,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileExtractInfo ret_val = (ExtractSubFileExtractInfo) this.m_extractAPI.ExtractSubFile(docContextID, nSubFileIndex, extConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractSubFile(docContextID, nSubFileIndex, extConfig);
 	}
 
 
@@ -2232,8 +2222,7 @@ public  class Filter : System.IDisposable
 		InitFilterSession();
 		InitExtractAPI();
 		// Every metadata call uses the metadata config as it stands at the time of the call.
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata((long) docContextID, sIndex, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2248,8 +2237,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2266,8 +2254,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata((long)docContextID, sIndex, metadataID, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metadataID, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2284,8 +2271,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metadataID, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metadataID, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2302,8 +2288,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata((long)docContextID, sIndex, metaDataName, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metaDataName, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2320,8 +2305,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metaDataName, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metaDataName, m_metaConfig);
 	}
 
 	/// @brief Get metadata.
@@ -2340,8 +2324,7 @@ public  class Filter : System.IDisposable
 	{
 		InitFilterSession();
 		InitExtractAPI();
-		ExtractSubFileMetadata ret_val = (ExtractSubFileMetadata) this.m_extractAPI.ExtractGetSubFileMetadata((long)docContextID, sIndex, metadataID, metaDataName, m_metaConfig);
-		return ret_val;
+		return this.m_extractAPI.ExtractGetSubFileMetadata(docContextID, sIndex, metadataID, metaDataName, m_metaConfig);
 	}
 
 	/// KVErrorCode wrapper, if the errorcode==KVERR_General, this wrapper
@@ -2531,33 +2514,27 @@ public  class Filter : System.IDisposable
 		KVFilterOutput filterOutput;
 		ErrorCode rc;
 
-		try
+		filterOutput= new KVFilterOutput();
+		rc = m_KVFltInterfaceEx.fpFilterStream.Invoke(m_filterCtx, inputStreamCtx, filterOutput, IntPtr.Zero);
+		if (rc != ErrorCode.KVERR_Success)
 		{
-			filterOutput= new KVFilterOutput();
-			rc = m_KVFltInterfaceEx.fpFilterStream.Invoke(m_filterCtx, inputStreamCtx, filterOutput, IntPtr.Zero);
-			if (rc != ErrorCode.KVERR_Success)
+			rc = (ErrorCode) HandleKVErrorCode ((int) rc);
+			throw new FilterException("Filter Error: FilterInputToChunk return error number " + (int) rc + " . Detail Information: fpFilterStream failed. " + rc , rc);
+		}
+			
+		try{
+			// A null pointer or a zero count both give null, which DoFilterChunk treats as end
+			// of output.
+			if ((filterOutput.pcText != IntPtr.Zero) && (filterOutput.cbText > 0))
 			{
-				rc = (ErrorCode) HandleKVErrorCode ((int) rc);
-				throw new FilterException("Filter Error: FilterInputToChunk return error number " + (int) rc + " . Detail Information: fpFilterStream failed. " + rc , rc);
+				pfilterOutput = new byte[filterOutput.cbText]; 
+				Marshal.Copy(filterOutput.pcText, pfilterOutput, 0, filterOutput.cbText);
 			}
-				
-			try{
-				// A null pointer or a zero count both give null, which DoFilterChunk treats as end
-				// of output.
-				if ((filterOutput.pcText != IntPtr.Zero) && (filterOutput.cbText > 0))
-				{
-					pfilterOutput = new byte[filterOutput.cbText]; 
-					Marshal.Copy(filterOutput.pcText, pfilterOutput, 0, filterOutput.cbText);
-				}
-			}
-			finally
-			{
-				// Called even when no text was copied.
-				FilterFreeMemory(filterOutput.pcText);
-				}
 		}
 		finally
 		{
+			// Called even when no text was copied.
+			FilterFreeMemory(filterOutput.pcText);
 		}
 		return pfilterOutput;
 	}

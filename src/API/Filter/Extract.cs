@@ -600,7 +600,7 @@ namespace Lorrono.API.Filter
                         Marshal.PtrToStructure(dataElement, metaElemStruct);
                         // Invalid elements are skipped, so every MetadataInfo added below has
                         // isDataValid true.
-                        if ((int)metaElemStruct.isDataValid == 0) continue;
+                        if (metaElemStruct.isDataValid == 0) continue;
 
                         byte[] buffer = null;
                         string strNameString = null;
@@ -629,7 +629,7 @@ namespace Lorrono.API.Filter
                                         // itself rather than pointed to. A non-zero pointer means
                                         // true.
                                         buffer[0] = metaElemStruct.data == IntPtr.Zero ? (byte)0 : (byte)1;
-                                        valueBool = metaElemStruct.data == IntPtr.Zero ? false : true;
+                                        valueBool = metaElemStruct.data != IntPtr.Zero;
                                     }
                                     break;
                                 case KVMetadataType.KVMetadata_Binary:
@@ -644,7 +644,7 @@ namespace Lorrono.API.Filter
                                     {
                                         // Int4 values are likewise carried directly in the pointer
                                         // field. The text form is stored as UTF-8 bytes.
-                                        valueInt32 = ((IntPtr)metaElemStruct.data).ToInt32();
+                                        valueInt32 = metaElemStruct.data.ToInt32();
                                         buffer = System.Text.Encoding.UTF8.GetBytes(valueInt32.ToString());
                                         strNameString = valueInt32.ToString();
                                     }
@@ -716,7 +716,7 @@ namespace Lorrono.API.Filter
                             metaElemStruct.strType,
                             strNameString,
                             metaElemStruct.dataType,
-                            metaElemStruct.isDataValid == 0 ? false : true,
+                            metaElemStruct.isDataValid != 0,
                             valueBool,
                             valueInt32,
                             valueDate,
