@@ -1890,16 +1890,16 @@ public  class Filter : System.IDisposable
 		get {
 			// Reading the target charset starts the session if none exists.
 			InitFilterSession();
-			Charset targetCharSetename= Charset.KVCS_UNKNOWN;
+			Charset targetCharSet= Charset.KVCS_UNKNOWN;
 			if (m_filterCtx.Handle != IntPtr.Zero)
 			{
-				targetCharSetename= m_KVFltInterfaceEx.fpGetTrgCharSet.Invoke(m_filterCtx);
+				targetCharSet= m_KVFltInterfaceEx.fpGetTrgCharSet.Invoke(m_filterCtx);
 			}
 			else
 			{
 				throw new FilterException("Filter session has not yet been set up.");
 			}
-			return targetCharSetename;
+			return targetCharSet;
 		}
 	}
 

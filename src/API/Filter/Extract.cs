@@ -603,7 +603,7 @@ namespace Lorrono.API.Filter
                         if (metaElemStruct.isDataValid == 0) continue;
 
                         byte[] buffer = null;
-                        string strNameString = null;
+                        string valueText = null;
                         bool valueBool = false;
                         int valueInt32 = 0;
                         DateTime valueDate = DateTime.MinValue;
@@ -646,7 +646,7 @@ namespace Lorrono.API.Filter
                                         // field. The text form is stored as UTF-8 bytes.
                                         valueInt32 = metaElemStruct.data.ToInt32();
                                         buffer = System.Text.Encoding.UTF8.GetBytes(valueInt32.ToString());
-                                        strNameString = valueInt32.ToString();
+                                        valueText = valueInt32.ToString();
                                     }
                                     break;
                                 case KVMetadataType.KVMetadata_DateTime:
@@ -657,7 +657,7 @@ namespace Lorrono.API.Filter
                                         valueDate = DateTime.FromFileTime(timeStamp);
                                         // en-US fixes the English day and month abbreviations
                                         // whatever the current culture is.
-                                        strNameString = valueDate.ToString("ddd MMM dd HH:mm:ss yyyy", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                                        valueText = valueDate.ToString("ddd MMM dd HH:mm:ss yyyy", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
                                         // The CultureInfo tells the time string abbreviated day and month names.
                                     }
                                     break;
@@ -670,7 +670,7 @@ namespace Lorrono.API.Filter
                                             // Strings are decoded with the same target charset and
                                             // byte order that were sent in the request.
                                             Encoding sysCharset = FilterUtil.KeyviewToDotNetEncoding(metaArg.trgCharset, metaArg.isMSBLSB == 1);
-                                            strNameString = sysCharset.GetString(buffer);
+                                            valueText = sysCharset.GetString(buffer);
                                         }
                                     }
                                     break;
@@ -684,7 +684,7 @@ namespace Lorrono.API.Filter
                                             // Unicode values are always decoded as UTF-16
                                             // little-endian, whatever isMSBLSB says.
                                             Encoding sysCharset = Encoding.Unicode;
-                                            strNameString = sysCharset.GetString(buffer);
+                                            valueText = sysCharset.GetString(buffer);
                                         }
                                     }
                                     break;
@@ -695,7 +695,7 @@ namespace Lorrono.API.Filter
                                         // Float and Double read 4 and 8 bytes and convert them in
                                         // this machine's byte order.
                                         valueFloat = BitConverter.ToSingle(buffer, 0);
-                                        strNameString = valueFloat.ToString();
+                                        valueText = valueFloat.ToString();
                                     }
                                     break;
                                 case KVMetadataType.KVMetadata_Double:
@@ -703,7 +703,7 @@ namespace Lorrono.API.Filter
                                         buffer = new byte[8];
                                         Marshal.Copy(metaElemStruct.data, buffer, 0, 8);
                                         valueDouble = BitConverter.ToDouble(buffer, 0);
-                                        strNameString = valueDouble.ToString();
+                                        valueText = valueDouble.ToString();
                                     }
                                     break;
                                 default:
@@ -714,7 +714,7 @@ namespace Lorrono.API.Filter
                             buffer,
                             metaElemStruct.dataID,
                             metaElemStruct.strType,
-                            strNameString,
+                            valueText,
                             metaElemStruct.dataType,
                             metaElemStruct.isDataValid != 0,
                             valueBool,
